@@ -95,16 +95,17 @@ namespace BCUsignature
             firmware_name.CopyTo(data, 11 + signer_id_128bit.Length);
             hash_byte.CopyTo(data, 11 + signer_id_128bit.Length + firmware_name.Length);
 
-            X509Certificate2 PfxFile_ = new X509Certificate2(Pkey, password, X509KeyStorageFlags.Exportable);
-            RSACryptoServiceProvider GnRSA = (RSACryptoServiceProvider)PfxFile_.PrivateKey;
-
+            using (X509Certificate2 PfxFile_ = new X509Certificate2(Pkey, password, X509KeyStorageFlags.Exportable))
+            using (RSACryptoServiceProvider GnRSA = (RSACryptoServiceProvider)PfxFile_.PrivateKey)
             // Copying the key into a fresh provider gives it a CSP that accepts the "SHA256" name.
-            RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider();
-            rsaProvider.ImportParameters(GnRSA.ExportParameters(true));
+            using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider())
+            {
+                rsaProvider.ImportParameters(GnRSA.ExportParameters(true));
 
-            // The signature covers the header, name and hash, but only the 27-byte header is kept
-            // after it.
-            Signature = rsaProvider.SignData(data, "SHA256");
+                // The signature covers the header, name and hash, but only the 27-byte header is kept
+                // after it.
+                Signature = rsaProvider.SignData(data, "SHA256");
+            }
             int datalength = data.Length - (firmware_name.Length + hash_byte.Length - 0);
             byte[] dataTmpSig = new byte[datalength + Signature.Length];
             byte[] dataTmpUnsig = new byte[datalength];
