@@ -95,12 +95,12 @@ namespace BCUsignature
             firmware_name.CopyTo(data, 11 + signer_id_128bit.Length);
             hash_byte.CopyTo(data, 11 + signer_id_128bit.Length + firmware_name.Length);
 
-            using (X509Certificate2 PfxFile_ = new X509Certificate2(Pkey, password, X509KeyStorageFlags.Exportable))
-            using (RSACryptoServiceProvider GnRSA = (RSACryptoServiceProvider)PfxFile_.PrivateKey)
+            using (X509Certificate2 pfxFile = new X509Certificate2(Pkey, password, X509KeyStorageFlags.Exportable))
+            using (RSACryptoServiceProvider pfxKey = (RSACryptoServiceProvider)pfxFile.PrivateKey)
             // Copying the key into a fresh provider gives it a CSP that accepts the "SHA256" name.
             using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider())
             {
-                rsaProvider.ImportParameters(GnRSA.ExportParameters(true));
+                rsaProvider.ImportParameters(pfxKey.ExportParameters(true));
 
                 // The signature covers the header, name and hash, but only the 27-byte header is kept
                 // after it.
