@@ -63,7 +63,7 @@ namespace BCUsignature
             byte bcuTag_reserved = 0x00;
 
             //判断UUID长度
-            if (uuid128bit.Length != 32)
+            if (uuid128bit.Length != hexStringLen)
             {
 
                 // Any UUID not exactly 32 characters long becomes an all-ones signer ID; a
@@ -106,7 +106,7 @@ namespace BCUsignature
                 // after it.
                 Signature = rsaProvider.SignData(data, "SHA256");
             }
-            int datalength = data.Length - (firmware_name.Length + hash_byte.Length - 0);
+            int datalength = data.Length - (firmware_name.Length + hash_byte.Length);
             byte[] dataTmpSig = new byte[datalength + Signature.Length];
             byte[] dataTmpUnsig = new byte[datalength];
 
