@@ -49,8 +49,7 @@ namespace BCUsignature
             string uuid128bit = UUID;
             byte[] signer_id_128bit = new byte[16];
             int hexStringLen = 32;
-            string firmwareName = name;
-            byte[] firmware_name = Encoding.Unicode.GetBytes(firmwareName);
+            byte[] firmware_name = Encoding.Unicode.GetBytes(name);
             byte[] hash_byte = Hash_bytes;
             // The name is UTF-16, so its byte length is twice the character count, for example 8
             // bytes for "boot".
